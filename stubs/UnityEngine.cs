@@ -290,10 +290,10 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Destroys every object in the scene; the clock keeps running.</summary>
+        /// <summary>Destroys every object in the scene, the newest first; the clock keeps running.</summary>
         public static void Reset()
         {
-            foreach (GameObject root in roots.ToList()) Object.Destroy(root);
+            foreach (GameObject root in Enumerable.Reverse(roots.ToList())) Object.Destroy(root);
         }
     }
 
