@@ -17,7 +17,6 @@ namespace AdvancedBackpacks.Tests
     {
         private static readonly string ConfigDir = Path.Combine(Path.GetTempPath(), "advancedbackpacks-tests-" + Environment.ProcessId);
         internal static string ConfigFile { get { return Path.Combine(ConfigDir, AdvancedBackpacksPlugin.Id + ".cfg"); } }
-        internal static GameObject Loader;
 
         /// <summary>
         /// Ends the last session and its plugin, writes the config file (or none), lets the loader
@@ -30,8 +29,7 @@ namespace AdvancedBackpacks.Tests
             Directory.CreateDirectory(ConfigDir);
             if (config != null) File.WriteAllText(ConfigFile, config);
             else File.Delete(ConfigFile);
-            Loader = new GameObject("BepInEx_Manager");
-            Loader.AddComponent<AdvancedBackpacksPlugin>();
+            new GameObject("BepInEx_Manager").AddComponent<AdvancedBackpacksPlugin>();
             Player player = Session.Start(leaveOut);
             Engine.RunFrames(1, 0.3f);
             return player;
@@ -53,8 +51,9 @@ namespace AdvancedBackpacks.Tests
 
         internal static ItemDrop.ItemData Pack(Player player, int tier, int x = 0, int y = 0, string rows = null)
         {
-            ItemDrop.ItemData pack = Put(player.GetInventory(), "AdvancedBackpack" + tier, 1, x, y);
+            ItemDrop.ItemData pack = Item("AdvancedBackpack" + tier, 1);
             if (rows != null) pack.m_customData[Backpacks.RowsKey] = rows;
+            Assert.True(player.GetInventory().AddItem(pack, new Vector2i(x, y)));
             return pack;
         }
 

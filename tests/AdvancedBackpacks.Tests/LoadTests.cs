@@ -29,7 +29,7 @@ namespace AdvancedBackpacks.Tests
             other.Patch(update, postfix: new HarmonyMethod(typeof(LoadTests), nameof(Noop)));
             try
             {
-                Object.Destroy(Game.Loader);
+                Engine.Reset();
                 Assert.Equal(new[] { "other.mod" }, Harmony.GetPatchInfo(update).Owners);
                 Assert.Empty(Harmony.GetPatchInfo(AccessTools.Method(typeof(Inventory), "UpdateTotalWeight")).Owners);
             }
