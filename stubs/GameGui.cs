@@ -99,15 +99,14 @@ public class InventoryGrid : MonoBehaviour
     }
 
     /// <summary>
-    /// A drag onto a cell: part of a stack, or onto the same item with room, goes through the
-    /// amount-taking add; a whole stack moves into an empty cell or trades places with the one there.
+    /// A drag onto a cell: into an empty cell, part of a stack, or onto the same item with room, the
+    /// amount goes through the amount-taking add; a whole stack onto another, the two trade places.
     /// </summary>
     public bool DropItem(Inventory fromInventory, ItemDrop.ItemData item, int amount, Vector2i pos)
     {
         ItemDrop.ItemData at = m_inventory.GetItemAt(pos.x, pos.y);
         if (at == item) return true;
-        if ((at == null && amount < item.m_stack)
-            || (at != null && at.m_shared.m_name == item.m_shared.m_name && at.m_stack < at.m_shared.m_maxStackSize))
+        if (at == null || amount < item.m_stack || (at.m_shared.m_name == item.m_shared.m_name && at.m_stack < at.m_shared.m_maxStackSize))
         {
             if (!m_inventory.AddItem(item, amount, pos.x, pos.y, false)) return false;
             if (item.m_stack <= 0) fromInventory.Take(item);
@@ -115,12 +114,13 @@ public class InventoryGrid : MonoBehaviour
         }
         Vector2i back = item.m_gridPos;
         fromInventory.Take(item);
-        if (at != null) m_inventory.Take(at);
-        if (m_inventory.AddItem(item, pos) && (at == null || fromInventory.AddItem(at, back))) return true;
+        m_inventory.Take(at);
+        if (m_inventory.AddItem(item, pos) && fromInventory.AddItem(at, back)) return true;
         m_inventory.Take(item);
         item.m_gridPos = back;
         fromInventory.Put(item);
-        if (at != null) { at.m_gridPos = pos; m_inventory.Put(at); }
+        at.m_gridPos = pos;
+        m_inventory.Put(at);
         return false;
     }
 }

@@ -190,6 +190,13 @@ public class Inventory
         if (amount <= 0 || x < 0 || y < 0 || x >= m_width || y >= m_height) return false;
         ItemDrop.ItemData at = GetItemAt(x, y);
         if (at == item || (at != null && (at.m_shared.m_name != item.m_shared.m_name || at.m_quality != item.m_quality))) return false;
+        if (at == null && amount == item.m_stack && m_inventory.Contains(item))
+        {
+            // the whole stack moves within this inventory
+            item.m_gridPos = new Vector2i(x, y);
+            if (!silent) Changed(false, false);
+            return true;
+        }
         if (at == null)
         {
             at = item.Clone();

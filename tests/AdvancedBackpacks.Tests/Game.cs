@@ -35,6 +35,17 @@ namespace AdvancedBackpacks.Tests
             return player;
         }
 
+        /// <summary>A fresh session with the tier worn at 0,0 and the inventory opened, a frame run.</summary>
+        internal static ItemDrop.ItemData Open(int tier)
+        {
+            Player player = Start();
+            ItemDrop.ItemData pack = Pack(player, tier);
+            player.EquipItem(pack, false);
+            InventoryGui.instance.Show(null, 1);
+            Engine.RunFrames(1, 0.1f);
+            return pack;
+        }
+
         internal static ItemDrop.ItemData Item(string prefab, int stack)
         {
             ItemDrop.ItemData item = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
