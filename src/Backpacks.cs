@@ -828,7 +828,7 @@ namespace AdvancedBackpacks
         /// <summary>
         /// Moves the container grid into the dock frame and sizes it to the dock. The chest panel
         /// is scaled to zero rather than deactivated, which hides it while it keeps running. Its
-        /// original layout is recorded once so that Unpark can put everything back.
+        /// original layout is recorded once per GUI, so that Unpark can put everything back.
         /// </summary>
         private static void Park(InventoryGui gui, Inventory inv)
         {
@@ -836,7 +836,7 @@ namespace AdvancedBackpacks
             if (grid == null)
                 return;
             var rt = (RectTransform)grid.transform;
-            if (!parked)
+            if (!parked || homeParent == null)
             {
                 homeParent = rt.parent;
                 homeIndex = rt.GetSiblingIndex();
