@@ -133,8 +133,11 @@ public class InventoryGui : MonoBehaviour
     public InventoryGrid m_playerGrid;
     public InventoryGrid ContainerGrid;
     public EffectList m_moveItemEffects = new EffectList();
+    // Set by dragging and by picking a recipe, which the stand-in leaves out; read by reflection.
+#pragma warning disable CS0169, CS0649
     private GameObject m_dragGo;
     private Recipe m_craftRecipe;
+#pragma warning restore CS0169, CS0649
     private Container m_currentContainer;
     private bool m_visible;
 

@@ -121,14 +121,13 @@ public class ZPackage
 public class Inventory
 {
     private readonly string m_name;
-    private readonly Sprite m_bkg;
     private readonly int m_width;
     private int m_height;
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     private float m_totalWeight;
     public Action m_onChanged;
 
-    public Inventory(string name, Sprite bkg, int w, int h) { m_name = name; m_bkg = bkg; m_width = w; m_height = h; }
+    public Inventory(string name, Sprite bkg, int w, int h) { m_name = name; m_width = w; m_height = h; }
 
     public string GetName() { return m_name; }
     public int GetWidth() { return m_width; }

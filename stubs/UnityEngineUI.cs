@@ -1,6 +1,5 @@
 // Stand-in for Unity's UI (UnityEngine.UI, UnityEngine.Events): images, buttons with their click
 // event, and canvas groups, keeping what is set on them. Nothing is drawn.
-using System;
 using System.Collections.Generic;
 using UnityEngine.Events;
 
