@@ -218,8 +218,7 @@ public class Inventory
     {
         GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
         if (prefab == null) return null;
-        ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
-        item.m_dropPrefab = prefab;
+        ItemDrop.ItemData item = FromPrefab(prefab);
         item.m_stack = stack;
         item.m_quality = quality;
         item.m_variant = variant;
@@ -227,6 +226,13 @@ public class Inventory
         item.m_crafterName = crafterName;
         item.m_worldLevel = worldLevelBased ? Game.m_worldLevel : 0;
         return (pos.x >= 0 ? AddItem(item, pos) : AddItem(item)) ? item : null;
+    }
+
+    private static ItemDrop.ItemData FromPrefab(GameObject prefab)
+    {
+        ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_dropPrefab = prefab;
+        return item;
     }
 
     public bool RemoveItem(ItemDrop.ItemData item, int amount)
@@ -322,8 +328,7 @@ public class Inventory
             var data = new Dictionary<string, string>();
             for (int n = pkg.ReadInt(); n > 0; n--) data[pkg.ReadString()] = pkg.ReadString();
             if (prefab == null) continue;
-            ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
-            item.m_dropPrefab = prefab;
+            ItemDrop.ItemData item = FromPrefab(prefab);
             item.m_stack = stack;
             item.m_gridPos = new Vector2i(x, y);
             item.m_quality = quality;
