@@ -45,11 +45,7 @@ public class Container : MonoBehaviour
     {
         Inventory from = Player.m_localPlayer.GetInventory();
         foreach (ItemDrop.ItemData item in from.GetAllItems().ToList())
-        {
-            if (!m_inventory.HaveItem(item.m_shared.m_name, false)) continue;
-            from.Take(item);
-            if (!m_inventory.AddItem(item) && item.m_stack > 0) from.Put(item);
-        }
+            if (m_inventory.HaveItem(item.m_shared.m_name, false)) from.MoveTo(m_inventory, item);
     }
 }
 
@@ -207,10 +203,6 @@ public class InventoryGui : MonoBehaviour
             return;
         }
         Inventory to = from == player.GetInventory() ? m_currentContainer.GetInventory() : player.GetInventory();
-        Vector2i back = item.m_gridPos;
-        from.Take(item);
-        if (to.AddItem(item) || item.m_stack <= 0) { m_moveItemEffects.Create(transform.position, Quaternion.identity); return; }
-        item.m_gridPos = back;
-        from.Put(item);
+        if (from.MoveTo(to, item)) m_moveItemEffects.Create(transform.position, Quaternion.identity);
     }
 }

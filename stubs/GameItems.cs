@@ -303,6 +303,14 @@ public class Inventory
     // The stand-ins' own moves of a whole item object between inventories.
     internal void Take(ItemDrop.ItemData item) { if (m_inventory.Remove(item)) Changed(false, false); }
     internal void Put(ItemDrop.ItemData item) { m_inventory.Add(item); Changed(false, false); }
+    /// <summary>Moves the item into another inventory; what does not fit there stays here.</summary>
+    internal bool MoveTo(Inventory to, ItemDrop.ItemData item)
+    {
+        Take(item);
+        if (to.AddItem(item) || item.m_stack <= 0) return true;
+        Put(item);
+        return false;
+    }
 
     /// <summary>Each stack's prefab, stack, position, quality, world level and custom data.</summary>
     public void Save(ZPackage pkg)
