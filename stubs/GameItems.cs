@@ -306,10 +306,10 @@ public class Inventory
     /// <summary>Moves the item into another inventory; what does not fit there stays here.</summary>
     internal bool MoveTo(Inventory to, ItemDrop.ItemData item)
     {
-        Take(item);
-        if (to.AddItem(item) || item.m_stack <= 0) return true;
-        Put(item);
-        return false;
+        bool moved = to.AddItem(item) || item.m_stack <= 0;
+        if (moved) Take(item);
+        else Changed(false, false);
+        return moved;
     }
 
     /// <summary>Each stack's prefab, stack, position, quality, world level and custom data.</summary>

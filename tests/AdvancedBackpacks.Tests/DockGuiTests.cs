@@ -36,6 +36,8 @@ namespace AdvancedBackpacks.Tests
             Game.Put(inv, "GreydwarfEye", 3, 4, 0);
             proxy.StackAll();
             Assert.Equal(3, inv.GetItemAt(4, 0).m_stack);
+            Gui.OnSelectedItem(Gui.ContainerGrid, docked.GetItemAt(0, 0), new Vector2i(0, 0), InventoryGrid.Modifier.Move);
+            Assert.True(docked.GetItemAt(0, 0) == null && inv.GetItemAt(4, 0).m_stack == 5);
 
             GameObject dock = Dock;
             Assert.True(dock.activeSelf);
