@@ -306,7 +306,7 @@ public class Inventory
     /// <summary>Moves the item into another inventory; what does not fit there stays here.</summary>
     internal bool MoveTo(Inventory to, ItemDrop.ItemData item)
     {
-        bool moved = to.AddItem(item) || item.m_stack <= 0;
+        bool moved = to.AddItem(item);
         if (moved) Take(item);
         else Changed(false, false);
         return moved;
