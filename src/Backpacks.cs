@@ -1477,7 +1477,8 @@ namespace AdvancedBackpacks
         /// <summary>
         /// When a backpack is crafted from another backpack, the consumed one's saved rows and dock
         /// are kept and written onto the crafted item in CarryAddPatch. The first inventory stack
-        /// whose name matches the resource is the one whose data is kept.
+        /// whose name matches the resource is the one whose data is kept. The worn one's rows are
+        /// not kept: they are in the inventory, and its release leaves them there.
         /// </summary>
         [HarmonyPatch(typeof(InventoryGui), "DoCrafting")]
         internal static class CarryPatch
@@ -1497,7 +1498,7 @@ namespace AdvancedBackpacks
                         {
                             carried = new Dictionary<string, string>();
                             string saved;
-                            if (stack.m_customData != null && stack.m_customData.TryGetValue(RowsKey, out saved))
+                            if (stack != wornItem && stack.m_customData != null && stack.m_customData.TryGetValue(RowsKey, out saved))
                                 carried[RowsKey] = saved;
                             if (stack.m_customData != null && stack.m_customData.TryGetValue(ExtrasKey, out saved))
                                 carried[ExtrasKey] = saved;

@@ -115,7 +115,7 @@ namespace AdvancedBackpacks
                 // Only the discovery check is gated; the normal crafting check keeps the game's
                 // result.
                 if (!discover || recipe == null || !ours.Contains(recipe)) return;
-                __result = TierKnown(__instance, recipe);
+                __result = __result && TierKnown(__instance, recipe);
             }
         }
 

@@ -47,6 +47,7 @@ namespace AdvancedBackpacks.Tests
             player.m_knownStations["$piece_workbench"] = 4;
             Assert.Equal(new[] { Tier(1), Tier(2), Tier(3), other }, Available(player));
             Assert.True(player.HaveRequirements(Tier(1), true, 1, 1));
+            Assert.False(player.HaveRequirements(Tier(2), true, 1, 1));
             Assert.False(player.HaveRequirements(Tier(4), true, 1, 1));
             Assert.False(player.HaveRequirements(Tier(1), false, 1, 1));
         }
@@ -57,6 +58,8 @@ namespace AdvancedBackpacks.Tests
             Player player = Game.Start();
             Tier(4).m_craftingStation = null;
             Assert.Equal(new[] { Tier(4) }, Available(player));
+            foreach (string material in new[] { "AdvancedBackpack3", "LeatherScraps", "DeerHide", "Obsidian" })
+                player.GetInventory().AddItem(Game.Item(material, 1));
             Assert.True(player.HaveRequirements(Tier(4), true, 1, 1));
         }
 
@@ -88,6 +91,14 @@ namespace AdvancedBackpacks.Tests
 
             player.EquipItem(enhanced, false);
             Assert.Equal(7, player.GetInventory().CountItems("$item_obsidian", -1, false));
+
+            // Worn, its row is in the inventory and goes back there once the backpack is used up.
+            player.EquipItem(Game.Pack(player, 3, 5, 2, Game.Rows(0, ("Resin", 5, 2))), false);
+            Give(player, ("LeatherScraps", 20), ("DeerHide", 10), ("Obsidian", 40));
+            Craft(player, Tier(4));
+            Engine.RunFrames(1, 0.3f);
+            player.EquipItem(player.GetInventory().GetAllItems().Single(i => Game.Name(i) == "AdvancedBackpack4"), false);
+            Assert.Equal(5, player.GetInventory().CountItems("$item_resin", -1, false));
         }
 
         [Fact]
