@@ -58,8 +58,7 @@ namespace AdvancedBackpacks.Tests
             Player player = Game.Start();
             Tier(4).m_craftingStation = null;
             Assert.Equal(new[] { Tier(4) }, Available(player));
-            foreach (string material in new[] { "AdvancedBackpack3", "LeatherScraps", "DeerHide", "Obsidian" })
-                player.GetInventory().AddItem(Game.Item(material, 1));
+            Give(player, ("AdvancedBackpack3", 1), ("LeatherScraps", 1), ("DeerHide", 1), ("Obsidian", 1));
             Assert.True(player.HaveRequirements(Tier(4), true, 1, 1));
         }
 
