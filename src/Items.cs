@@ -85,10 +85,10 @@ namespace AdvancedBackpacks
                 BoxCollider collider = clone.AddComponent<BoxCollider>();
                 // Bounds are in mesh space, so they are scaled by 2 like the child; a 0.1 bound
                 // becomes 0.2.
-                collider.center = body.bounds.center * 2f;
+                collider.center = body.bounds.center * GroundScale;
                 // Each axis keeps at least 0.06 by 0.04 by 0.06, so a flat mesh still gets a
                 // usable collider.
-                collider.size = Vector3.Max(body.bounds.size * 2f, new Vector3(0.06f, 0.04f, 0.06f));
+                collider.size = Vector3.Max(body.bounds.size * GroundScale, new Vector3(0.06f, 0.04f, 0.06f));
 
                 ItemDrop bag = clone.GetComponent<ItemDrop>();
                 ItemDrop ruby = template.GetComponent<ItemDrop>();
