@@ -100,7 +100,7 @@ namespace AdvancedBackpacks
         /// The equip slot type shared by backpacks. RestoreWorn does not put a backpack on when
         /// another item of this type is equipped.
         /// </summary>
-        internal static ItemDrop.ItemData.ItemType SlotType { get { return (ItemDrop.ItemData.ItemType)18; } }
+        internal static ItemDrop.ItemData.ItemType SlotType { get { return ItemDrop.ItemData.ItemType.Utility; } }
 
         internal static int Rows(int level) { return level >= 2 ? 1 : 0; }
         internal static int PortalSets(int level)
