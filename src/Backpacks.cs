@@ -654,7 +654,7 @@ namespace AdvancedBackpacks
         /// </summary>
         private static bool IsPackPrefab(GameObject prefab)
         {
-            return prefab != null && prefab.name.StartsWith("AdvancedBackpack", StringComparison.Ordinal);
+            return prefab != null && prefab.name.StartsWith(Items.PackPrefix, StringComparison.Ordinal);
         }
 
         private static Container proxy;
