@@ -368,11 +368,11 @@ namespace AdvancedBackpacks
                 tailShift = extraSlotsHeight != null ? 0 : added;
                 if (tailShift > 0)
                 {
-                    int moved2 = 0;
+                    int shifted = 0;
                     foreach (var it in invList)
-                        if (it.m_gridPos.y >= startRow) { it.m_gridPos = new Vector2i(it.m_gridPos.x, it.m_gridPos.y + tailShift); moved2++; }
+                        if (it.m_gridPos.y >= startRow) { it.m_gridPos = new Vector2i(it.m_gridPos.x, it.m_gridPos.y + tailShift); shifted++; }
                     if (inv.GetHeight() > native)
-                        AdvancedBackpacksPlugin.Log.LogInfo("Advanced Backpacks: " + (inv.GetHeight() - native) + " row(s) of another mod under the inventory (Better Archery's quiver?) moved down by " + tailShift + " (" + moved2 + " stack(s)).");
+                        AdvancedBackpacksPlugin.Log.LogInfo("Advanced Backpacks: " + (inv.GetHeight() - native) + " row(s) of another mod under the inventory (Better Archery's quiver?) moved down by " + tailShift + " (" + shifted + " stack(s)).");
                 }
                 player.SetInventorySize(native + added);
                 var list = (List<ItemDrop.ItemData>)InvList.GetValue(p.Rows);
