@@ -147,9 +147,8 @@ namespace AdvancedBackpacks
                 Vector3[] ver = v3(vc), nor = v3(vc);
                 Vector2[] uv = new Vector2[vc];
                 for (int i = 0; i < vc; i++) uv[i] = new Vector2(reader.ReadSingle(), reader.ReadSingle());
-                Mesh m = new Mesh();
-                m.name = "AB " + resource;
-                visual = m;
+                visual = new Mesh();
+                visual.name = "AB " + resource;
                 // Must be set before the triangles are assigned; 16-bit indices cannot address
                 // more than 65535 vertices, so a mesh with, say, 70000 vertices needs 32-bit
                 // indices.
@@ -158,10 +157,9 @@ namespace AdvancedBackpacks
                 // triangles. Indices past the vertex count make Unity reject the assignment.
                 visual.vertices = ver; visual.normals = nor; visual.uv = uv; visual.triangles = tri(tc);
                 visual.RecalculateBounds(); visual.RecalculateTangents();
-                Mesh collider = new Mesh();
-                collider.name = "AB " + resource + " collider";
-                collider.vertices = v3(cv); collider.triangles = tri(cc);
-                collision = collider;
+                collision = new Mesh();
+                collision.name = "AB " + resource + " collider";
+                collision.vertices = v3(cv); collision.triangles = tri(cc);
                 collision.RecalculateBounds(); collision.RecalculateNormals();
                 Owned.Add(visual); Owned.Add(collision);
             }
@@ -184,13 +182,12 @@ namespace AdvancedBackpacks
             if (source == null)
                 source = jotun.GetComponentsInChildren<SkinnedMeshRenderer>(true).Select(delegate (SkinnedMeshRenderer r) { return r.sharedMaterial; })
                     .FirstOrDefault(delegate (Material m) { return m != null; });
-            Material cloth = source;
-            if (cloth == null && golem != null)
-                cloth = golem.GetComponentsInChildren<SkinnedMeshRenderer>(true).Select(delegate (SkinnedMeshRenderer r) { return r.sharedMaterial; })
+            if (source == null && golem != null)
+                source = golem.GetComponentsInChildren<SkinnedMeshRenderer>(true).Select(delegate (SkinnedMeshRenderer r) { return r.sharedMaterial; })
                     .FirstOrDefault(delegate (Material m) { return m != null; });
             // The copy keeps the game's shader and settings, and it can be edited without changing
             // the creature it came from.
-            Material material = cloth != null ? new Material(cloth) : new Material(Shader.Find("Standard") ?? Shader.Find("Diffuse"));
+            Material material = source != null ? new Material(source) : new Material(Shader.Find("Standard") ?? Shader.Find("Diffuse"));
             material.name = "AB " + colour;
             Owned.Add(material);
 
