@@ -131,7 +131,7 @@ namespace AdvancedBackpacks
                 // same reader.
                 if (Encoding.ASCII.GetString(reader.ReadBytes(8)) != "COAHS100")
                     throw new InvalidDataException(resource + ": bad header");
-                int vc = reader.ReadInt32(), tc = reader.ReadInt32(), cv = reader.ReadInt32(), cc = reader.ReadInt32();
+                int vertexCount = reader.ReadInt32(), indexCount = reader.ReadInt32(), colliderVertexCount = reader.ReadInt32(), colliderIndexCount = reader.ReadInt32();
                 Func<int, Vector3[]> v3 = delegate (int count) {
                     Vector3[] a = new Vector3[count];
                     for (int i = 0; i < count; i++) a[i] = new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
@@ -144,22 +144,22 @@ namespace AdvancedBackpacks
                 };
                 // Positions are read before normals, so swapping these two calls would swap the
                 // data. UVs follow as two floats per vertex.
-                Vector3[] ver = v3(vc), nor = v3(vc);
-                Vector2[] uv = new Vector2[vc];
-                for (int i = 0; i < vc; i++) uv[i] = new Vector2(reader.ReadSingle(), reader.ReadSingle());
+                Vector3[] ver = v3(vertexCount), nor = v3(vertexCount);
+                Vector2[] uv = new Vector2[vertexCount];
+                for (int i = 0; i < vertexCount; i++) uv[i] = new Vector2(reader.ReadSingle(), reader.ReadSingle());
                 visual = new Mesh();
                 visual.name = "AB " + resource;
                 // Must be set before the triangles are assigned; 16-bit indices cannot address
                 // more than 65535 vertices, so a mesh with, say, 70000 vertices needs 32-bit
                 // indices.
-                if (vc > 65000) visual.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
+                if (vertexCount > 65000) visual.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
                 // The triangle count is a number of indices, not triangles: 12 means four
                 // triangles. Indices past the vertex count make Unity reject the assignment.
-                visual.vertices = ver; visual.normals = nor; visual.uv = uv; visual.triangles = tri(tc);
+                visual.vertices = ver; visual.normals = nor; visual.uv = uv; visual.triangles = tri(indexCount);
                 visual.RecalculateBounds(); visual.RecalculateTangents();
                 collision = new Mesh();
                 collision.name = "AB " + resource + " collider";
-                collision.vertices = v3(cv); collision.triangles = tri(cc);
+                collision.vertices = v3(colliderVertexCount); collision.triangles = tri(colliderIndexCount);
                 collision.RecalculateBounds(); collision.RecalculateNormals();
                 Owned.Add(visual); Owned.Add(collision);
             }
