@@ -35,8 +35,8 @@ namespace AdvancedBackpacks
             var types = typeof(Backpacks).GetNestedTypes(BindingFlags.Public | BindingFlags.NonPublic)
                 .Where(t => t.GetCustomAttributes(typeof(HarmonyPatch), false).Length > 0)
                 .ToList();
-            // These nested types are private to the plugin, not to Backpacks, so the attribute
-            // scan above never finds them and they are listed by hand.
+            // These types are nested in Recipes and in the plugin, not in Backpacks, so the
+            // attribute scan above never finds them and they are listed by hand.
             types.AddRange(new[] { typeof(Recipes.UnlockPatch), typeof(Recipes.ListPatch),
                 typeof(RegisterPatch), typeof(UnregisterPatch), typeof(ObjectDbAwakePatch), typeof(ObjectDbCopyPatch) });
             foreach (var type in types)

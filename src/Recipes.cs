@@ -60,7 +60,7 @@ namespace AdvancedBackpacks
             recipe.m_craftingStation = station;
             recipe.m_minStationLevel = level;
             recipe.m_resources = requirements.ToArray();
-            // Tracked in Assets.Owned as well, presumably so it is released with the other created
+            // Tracked in Assets.Owned as well, so Assets.Release destroys it with the other created
             // assets.
             Assets.Owned.Add(recipe);
             all.Add(recipe);
