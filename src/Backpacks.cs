@@ -354,12 +354,12 @@ namespace AdvancedBackpacks
             busy = true;
             try
             {
-                int pRows = PlayerRows(player);
+                int playerRows = PlayerRows(player);
                 var invList = (List<ItemDrop.ItemData>)InvList.GetValue(inv);
                 // With Extra Slots present, the rows go at the height that mod reports for the
                 // player part. Otherwise they go right under the native rows. Example: 4 native
                 // rows and level 2 give startRow 4, with the new row at y 4.
-                startRow = extraSlotsHeight != null ? pRows : Mathf.Min(native, inv.GetHeight());
+                startRow = extraSlotsHeight != null ? playerRows : Mathf.Min(native, inv.GetHeight());
                 addedRows = added;
                 nativeRows = native;
                 // Without Extra Slots, every stack at or below startRow is pushed down by the
